@@ -24,8 +24,8 @@ namespace EvvoMex.Shared.V2
         //Updater
         private string TempPathToUpdateApp = Path.Combine(Path.GetTempPath(), "FolderPublish");
 
-        private string _CdnUrl = "https://gardatec.azureedge.net/brarivel/pub/";
-        private string AdminUrl = "https://iaatocdn.gardatec.com/";
+        private string _CdnUrl = Environment.GetEnvironmentVariable("EVVOMEX_CDN_URL") ?? "https://gardatec.azureedge.net/brarivel/pub/";
+        private string AdminUrl = Environment.GetEnvironmentVariable("EVVOMEX_ADMIN_URL") ?? "https://iaatocdn.gardatec.com/";
         private string session_id = Guid.NewGuid().ToString();
 
         //actual folder name where fom are

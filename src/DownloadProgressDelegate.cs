@@ -1,0 +1,4 @@
+namespace EvvoMex.Shared
+{
+    public delegate void DownloadProgressDelegate(object sender, DownloadProgressEventArgs e);
+}

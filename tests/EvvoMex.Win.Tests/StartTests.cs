@@ -1,0 +1,28 @@
+using System.IO;
+using System.Threading.Tasks;
+
+using Xunit;
+
+namespace EvvoMex.Win.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void WindowStartsManagerAndWritesPageWithDeps()
+        {
+            string basePath = Window.NewBaseFolder();
+            Window.PointServersAt(Window.FreePort());
+            Window.Run(basePath, form =>
+            {
+                Assert.NotNull(MainForm.Manager);
+                Assert.Equal(Path.Combine(basePath, "system", "IAATOFOM.html"), MainForm.Manager.GetHtmlPath());
+                Assert.Contains("could not be reached", form.StatusLabel.Text);
+                Assert.Equal(MainForm.Manager.GetHtmlPath(), form.ShownPage);
+                return Task.CompletedTask;
+            });
+            Assert.Contains("Field Operations Manual", File.ReadAllText(Path.Combine(basePath, "system", "IAATOFOM.html")));
+            foreach (var dep in new[] { "jquery-3.6.0.min.js", "jquery-ui.min.js", "jquery-ui.min.css", "fonts/rubik.css", "header.png" })
+                Assert.True(File.Exists(Path.Combine(basePath, "system", "deps", dep)), dep);
+        }
+    }
+}
