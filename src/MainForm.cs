@@ -1,25 +1,42 @@
+using System;
 using System.Drawing;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
+using EvvoMex.Shared;
 using EvvoMex.Shared.V2;
 
 namespace EvvoMex.Win
 {
     /// <summary>
-    /// The main window: the generated manual page in a browser, with a status bar.
+    /// The main window: the generated manual page in a browser, a tool bar and a status bar.
     /// </summary>
     public class MainForm : Form
     {
         public static SyncManager Manager;
 
+        private const string PublisherUnreachable = "The publisher could not be reached. The saved manual is shown.";
+
         private readonly string basePath;
+        private CancellationTokenSource cancellation;
+
+        private readonly ToolStrip toolStrip = new ToolStrip { Enabled = false };
+        internal readonly ToolStripButton SyncButton = new ToolStripButton("Sync");
+        internal readonly ToolStripButton CancelSyncButton = new ToolStripButton("Cancel") { Enabled = false };
+        internal readonly ToolStripButton ResetButton = new ToolStripButton("Reset");
         internal readonly WebBrowser Browser = new WebBrowser { Dock = DockStyle.Fill };
         internal readonly ToolStripStatusLabel StatusLabel = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
         internal readonly ToolStripProgressBar ProgressBar = new ToolStripProgressBar();
 
         /// <summary>
-        /// The start: settings loaded, the page shown and the publisher asked.
+        /// Asks the user a yes or no question.
+        /// </summary>
+        internal Func<string, bool> Ask;
+
+        /// <summary>
+        /// The start: settings loaded, the page shown, the publisher asked and the first sync.
         /// </summary>
         internal Task Started { get; private set; }
 
@@ -29,28 +46,124 @@ namespace EvvoMex.Win
             this.basePath = basePath;
             Text = "Field Operations Manual";
             ClientSize = new Size(1024, 720);
+            Ask = question => MessageBox.Show(this, question, Text, MessageBoxButtons.YesNo) == DialogResult.Yes;
 
+            toolStrip.Items.AddRange(new ToolStripItem[] { SyncButton, CancelSyncButton, ResetButton });
             var statusStrip = new StatusStrip();
             statusStrip.Items.AddRange(new ToolStripItem[] { StatusLabel, ProgressBar });
             Controls.Add(Browser);
+            Controls.Add(toolStrip);
             Controls.Add(statusStrip);
 
             Load += async (s, e) => await (Started = StartAsync());
+            SyncButton.Click += async (s, e) => await SyncAsync();
+            CancelSyncButton.Click += (s, e) => cancellation.Cancel();
+            ResetButton.Click += async (s, e) => await ResetAsync();
         }
 
         private async Task StartAsync()
         {
             Manager = new SyncManager(basePath);
+            Manager.FileDownloadProgress += OnFileDownloadProgress;
+            Manager.TrackException += (s, e) => Console.WriteLine(e.ExceptionObject);
             await Manager.Initialize();
             ShowPage(Manager.GetHtmlPath());
+            toolStrip.Enabled = true;
 
             if (!await Manager.AcquirePubID())
             {
-                StatusLabel.Text = "The publisher could not be reached. The saved manual is shown.";
+                StatusLabel.Text = PublisherUnreachable;
                 return;
             }
 
             StatusLabel.Text = "Ready.";
+            if (Manager.IsFirstRun || Helpers.ForceSync)
+            {
+                await SyncAsync();
+            }
+        }
+
+        /// <summary>
+        /// Brings the local manual in step with the publication, offering to retry failed files.
+        /// </summary>
+        internal async Task SyncAsync()
+        {
+            SetSyncing(true);
+            cancellation = new CancellationTokenSource();
+            try
+            {
+                if (Manager.AppManager == null && !await Manager.AcquirePubID())
+                {
+                    StatusLabel.Text = PublisherUnreachable;
+                    return;
+                }
+
+                EntryDelta delta;
+                try
+                {
+                    delta = await Manager.GetDelta(cancellation.Token);
+                }
+                catch (Exception e)
+                {
+                    StatusLabel.Text = e.Message;
+                    return;
+                }
+
+                if (delta == null)
+                {
+                    StatusLabel.Text = "The sync failed. Please try again.";
+                    return;
+                }
+
+                var result = new DeltaProcessingCompleteEventArgs((await Manager.ProcessDelta(delta, false, cancellation.Token)).ToArray());
+                while (result.Failed && Ask($"{result.FailedList.Length} files could not be downloaded. Retry them?"))
+                {
+                    delta.DownloadList = result.FailedList.ToList();
+                    result = new DeltaProcessingCompleteEventArgs((await Manager.ProcessDelta(delta, true, cancellation.Token)).ToArray());
+                }
+
+                StatusLabel.Text = cancellation.IsCancellationRequested ? "The sync was cancelled."
+                    : result.Failed ? $"{result.FailedList.Length} files could not be downloaded."
+                    : "The manual is up to date.";
+                ShowPage(Manager.GetHtmlPath());
+            }
+            finally
+            {
+                SetSyncing(false);
+            }
+        }
+
+        private async Task ResetAsync()
+        {
+            if (!Ask("Delete the downloaded manual and download it again?"))
+            {
+                return;
+            }
+
+            if (Manager.Settings.Entry != null)
+            {
+                Manager.ResetSettings();
+            }
+            await Manager.SaveSettings();
+            await SyncAsync();
+        }
+
+        private void SetSyncing(bool syncing)
+        {
+            SyncButton.Enabled = ResetButton.Enabled = !syncing;
+            CancelSyncButton.Enabled = syncing;
+            ProgressBar.Style = ProgressBarStyle.Blocks;
+            ProgressBar.Value = 0;
+        }
+
+        private void OnFileDownloadProgress(object sender, DownloadProgressEventArgs e)
+        {
+            StatusLabel.Text = e.StatusText;
+            ProgressBar.Style = e.ProgressIndeterminate ? ProgressBarStyle.Marquee : ProgressBarStyle.Blocks;
+            if (!e.ProgressIndeterminate)
+            {
+                ProgressBar.Value = e.ProgressPercentage;
+            }
         }
 
         /// <summary>

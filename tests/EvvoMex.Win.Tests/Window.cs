@@ -44,36 +44,61 @@ namespace EvvoMex.Win.Tests
             return port;
         }
 
-        public static void Run(string basePath, Func<MainForm, Task> steps)
+        private static readonly Control loop = StartLoop();
+
+        /// <summary>
+        /// Windows Forms under Mono keeps posting awaited work to the first thread that ran a
+        /// message loop, so every window of the tests lives on one such thread.
+        /// </summary>
+        private static Control StartLoop()
         {
-            Exception error = null;
+            Control control = null;
+            var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
-                var form = new MainForm(basePath);
+                control = new Control();
+                control.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return control;
+        }
+
+        /// <summary>
+        /// Starts the window as Program.Main does and runs the steps once its start is done;
+        /// answer stands for the user's yes or no.
+        /// </summary>
+        public static void Run(string basePath, Func<MainForm, Task> steps, Func<string, bool> answer = null, params string[] args)
+        {
+            EvvoMex.Shared.Helpers.args = args;
+            var done = new TaskCompletionSource<bool>();
+            loop.BeginInvoke(new Action(() =>
+            {
+                var form = new MainForm(basePath) { Ask = answer ?? (question => false) };
                 form.Shown += async (s, e) =>
                 {
                     try
                     {
                         await form.Started;
                         await steps(form);
+                        done.SetResult(true);
                     }
                     catch (Exception ex)
                     {
-                        error = ex;
+                        done.SetException(ex);
                     }
                     finally
                     {
                         form.Close();
                     }
                 };
-                Application.Run(form);
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            if (!thread.Join(TimeSpan.FromMinutes(2)))
-                throw new TimeoutException("The window did not close.");
-            if (error != null)
-                throw new Exception("The window's steps failed.", error);
+                form.Show();
+            }));
+            if (!done.Task.Wait(TimeSpan.FromMinutes(2)))
+                throw new TimeoutException("The window's steps did not finish.");
         }
     }
 }

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace EvvoMex.Win.Tests
+{
+    public class SyncTests
+    {
+        static string Page(string basePath) => File.ReadAllText(Path.Combine(basePath, "system", "IAATOFOM.html"));
+
+        static string Summary(string page)
+        {
+            int start = page.IndexOf("Summary of changes");
+            return start < 0 ? "" : page.Substring(start, page.IndexOf("</ul></li>", start) - start);
+        }
+
+        [Fact]
+        public void FirstSyncDownloadsAndSecondSyncMovesDeletesAndDownloadsChanges()
+        {
+            string basePath = Window.NewBaseFolder();
+            string zodiac = Path.Combine(basePath, "FOM", "Operations", "Small Boats", "Zodiac Landings.en.txt");
+            string wildlife = Path.Combine(basePath, "FOM", "Operations", "Wildlife Distances.en.txt");
+            using (var publisher = new Publisher())
+            {
+                Window.Run(basePath, async form =>
+                {
+                    Assert.True(File.Exists(zodiac));
+                    Assert.True(File.Exists(Path.Combine(basePath, "FOM", "Operations", "Small Boats", "Zodiac Landings.es.txt")));
+                    Assert.True(File.Exists(Path.Combine(basePath, "FOM", "Reference", "Glossary.en.txt")));
+                    Assert.Contains("Zodiac Landings", Page(basePath));
+                    Assert.True(File.Exists(Path.Combine(basePath, "system", "Index", "segments.gen")));
+                    Assert.Equal(1, MainForm.Manager.Settings.Revision);
+
+                    // Unchanged documents are no longer served: downloading them again would fail.
+                    File.Delete(publisher.FileName("Zodiac Landings"));
+                    File.Delete(publisher.FileName("Zodiac Landings", "es"));
+                    publisher.Publication["Folders"].Single(f => (string)f["Title"] == "Small Boats")["Title"] = "Boats";
+                    publisher.Document("Glossary").Remove();
+                    var file = publisher.Document("Wildlife Distances")["Files"][0];
+                    file["Revision"] = 2;
+                    File.WriteAllText(publisher.FileName("Wildlife Distances"), "Revised: stay ten metres from penguins.");
+                    file["FileSize"] = new FileInfo(publisher.FileName("Wildlife Distances")).Length;
+                    publisher.Save();
+
+                    await form.SyncAsync();
+
+                    Assert.False(File.Exists(zodiac));
+                    Assert.True(File.Exists(Path.Combine(basePath, "FOM", "Operations", "Boats", "Zodiac Landings.en.txt")));
+                    Assert.False(Directory.Exists(Path.Combine(basePath, "FOM", "Reference")));
+                    Assert.Equal("Revised: stay ten metres from penguins.", File.ReadAllText(wildlife));
+                    Assert.Equal(2, MainForm.Manager.Settings.Revision);
+                    Assert.Contains("Wildlife Distances", Summary(Page(basePath)));
+                    Assert.DoesNotContain("Zodiac", Summary(Page(basePath)));
+                    Assert.Equal("The manual is up to date.", form.StatusLabel.Text);
+                });
+            }
+        }
+
+        [Fact]
+        public void FailedFileIsOfferedForRetryAndFetchedOnceServed()
+        {
+            string basePath = Window.NewBaseFolder();
+            using (var publisher = new Publisher())
+            {
+                string served = publisher.FileName("Glossary");
+                string kept = Path.Combine(publisher.Folder, "kept.txt");
+                File.Move(served, kept);
+                var questions = new List<string>();
+
+                Window.Run(basePath, form =>
+                {
+                    Assert.Equal(new[] { "1 files could not be downloaded. Retry them?" }, questions);
+                    Assert.True(MainForm.Manager.Settings.Entry.Files.Single(f => f.Title == "Glossary").Downloaded);
+                    Assert.True(File.Exists(Path.Combine(basePath, "FOM", "Reference", "Glossary.en.txt")));
+                    return Task.CompletedTask;
+                }, question =>
+                {
+                    questions.Add(question);
+                    File.Move(kept, served);
+                    return true;
+                });
+            }
+        }
+    }
+}
