@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -26,6 +29,11 @@ namespace EvvoMex.Win
         internal readonly ToolStripButton SyncButton = new ToolStripButton("Sync");
         internal readonly ToolStripButton CancelSyncButton = new ToolStripButton("Cancel") { Enabled = false };
         internal readonly ToolStripButton ResetButton = new ToolStripButton("Reset");
+        internal readonly ToolStripButton HomeButton = new ToolStripButton("Home");
+        internal readonly ToolStripTextBox SearchBox = new ToolStripTextBox();
+        internal readonly ToolStripComboBox SearchOption = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        internal readonly ToolStripButton SearchButton = new ToolStripButton("Search");
+        internal readonly ToolStripComboBox LanguageBox = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         internal readonly WebBrowser Browser = new WebBrowser { Dock = DockStyle.Fill };
         internal readonly ToolStripStatusLabel StatusLabel = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
         internal readonly ToolStripProgressBar ProgressBar = new ToolStripProgressBar();
@@ -34,6 +42,16 @@ namespace EvvoMex.Win
         /// Asks the user a yes or no question.
         /// </summary>
         internal Func<string, bool> Ask;
+
+        /// <summary>
+        /// Tells the user something.
+        /// </summary>
+        internal Action<string> Inform;
+
+        /// <summary>
+        /// Opens a local document with the system's default program.
+        /// </summary>
+        internal Action<string> OpenDocument = path => Process.Start(path);
 
         /// <summary>
         /// The start: settings loaded, the page shown, the publisher asked and the first sync.
@@ -47,8 +65,13 @@ namespace EvvoMex.Win
             Text = "Field Operations Manual";
             ClientSize = new Size(1024, 720);
             Ask = question => MessageBox.Show(this, question, Text, MessageBoxButtons.YesNo) == DialogResult.Yes;
+            Inform = message => MessageBox.Show(this, message, Text);
 
-            toolStrip.Items.AddRange(new ToolStripItem[] { SyncButton, CancelSyncButton, ResetButton });
+            // In the order of IndexManager.SearchOptions: BY_NAME, BY_CONTENT, BY_BOTH.
+            SearchOption.Items.AddRange(new object[] { "Name", "Content", "Name and content" });
+            SearchOption.SelectedIndex = 2;
+            toolStrip.Items.AddRange(new ToolStripItem[] { SyncButton, CancelSyncButton, ResetButton, new ToolStripSeparator(), HomeButton,
+                SearchBox, SearchOption, SearchButton, new ToolStripSeparator(), new ToolStripLabel("Language:"), LanguageBox });
             var statusStrip = new StatusStrip();
             statusStrip.Items.AddRange(new ToolStripItem[] { StatusLabel, ProgressBar });
             Controls.Add(Browser);
@@ -59,6 +82,11 @@ namespace EvvoMex.Win
             SyncButton.Click += async (s, e) => await SyncAsync();
             CancelSyncButton.Click += (s, e) => cancellation.Cancel();
             ResetButton.Click += async (s, e) => await ResetAsync();
+            HomeButton.Click += (s, e) => ShowPage(Manager.GetHtmlPath());
+            SearchButton.Click += (s, e) => Search();
+            SearchBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) Search(); };
+            LanguageBox.SelectedIndexChanged += async (s, e) => await ChooseLanguage(LanguageBox.SelectedItem as MetaLanguage);
+            Browser.Navigating += OnBrowserNavigating;
         }
 
         private async Task StartAsync()
@@ -68,6 +96,7 @@ namespace EvvoMex.Win
             Manager.TrackException += (s, e) => Console.WriteLine(e.ExceptionObject);
             await Manager.Initialize();
             ShowPage(Manager.GetHtmlPath());
+            FillLanguages();
             toolStrip.Enabled = true;
 
             if (!await Manager.AcquirePubID())
@@ -125,6 +154,7 @@ namespace EvvoMex.Win
                 StatusLabel.Text = cancellation.IsCancellationRequested ? "The sync was cancelled."
                     : result.Failed ? $"{result.FailedList.Length} files could not be downloaded."
                     : "The manual is up to date.";
+                FillLanguages();
                 ShowPage(Manager.GetHtmlPath());
             }
             finally
@@ -146,6 +176,90 @@ namespace EvvoMex.Win
             }
             await Manager.SaveSettings();
             await SyncAsync();
+        }
+
+        /// <summary>
+        /// Follows the page's document links (MyProt:{separator}{DocumentFileID}) to the local
+        /// file; other links navigate as usual.
+        /// </summary>
+        internal void OnBrowserNavigating(object sender, WebBrowserNavigatingEventArgs e)
+        {
+            if (!e.Url.Scheme.Equals("MyProt", StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
+            e.Cancel = true;
+            Guid.TryParse(e.Url.OriginalString.Substring(e.Url.Scheme.Length + 1).Trim('/', '\\'), out Guid id);
+            string path = Manager.GetDocumentPathByID(id);
+            if (path == "")
+            {
+                Inform("The document was not found.");
+            }
+            else if (!File.Exists(path))
+            {
+                Inform("The document has not been downloaded yet. Please sync.");
+            }
+            else
+            {
+                OpenDocument(path);
+            }
+        }
+
+        internal void Search()
+        {
+            List<Guid> ids;
+            try
+            {
+                ids = IndexManager.Search(SearchBox.Text, (IndexManager.SearchOptions)(SearchOption.SelectedIndex + 1));
+            }
+            catch (Exception e)
+            {
+                Inform(e.Message);
+                return;
+            }
+
+            if (ids == null)
+            {
+                Inform("There is no search index yet. Please sync first.");
+                return;
+            }
+
+            var firstLanguage = Manager.Settings.MyLanguagesOrden.FirstOrDefault();
+            Manager.GenerateFilterHtml(ids, true, firstLanguage?.MetaLanguageID ?? 1);
+            ShowPage(Manager.GetHtmlFilterPath());
+        }
+
+        private void FillLanguages()
+        {
+            var entry = Manager.Settings.Entry;
+            if (entry == null)
+            {
+                return;
+            }
+
+            LanguageBox.Items.Clear();
+            LanguageBox.Items.AddRange(entry.Languages.ToArray());
+            var first = Manager.Settings.MyLanguagesOrden.FirstOrDefault();
+            LanguageBox.SelectedItem = entry.Languages.FirstOrDefault(l => l.MetaLanguageID == first?.MetaLanguageID);
+        }
+
+        /// <summary>
+        /// Makes the language the user's first and writes the page anew with its files.
+        /// </summary>
+        internal async Task ChooseLanguage(MetaLanguage language)
+        {
+            var order = Manager.Settings.MyLanguagesOrden;
+            if (language == null || order.FirstOrDefault()?.MetaLanguageID == language.MetaLanguageID)
+            {
+                return;
+            }
+
+            order.RemoveAll(l => l.MetaLanguageID == language.MetaLanguageID);
+            order.Insert(0, language);
+            await Manager.SaveSettings();
+            Manager.GenerateHtml();
+            ShowPage(Manager.GetHtmlPath());
         }
 
         private void SetSyncing(bool syncing)

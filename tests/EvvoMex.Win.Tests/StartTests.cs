@@ -18,6 +18,12 @@ namespace EvvoMex.Win.Tests
                 Assert.Equal(Path.Combine(basePath, "system", "IAATOFOM.html"), MainForm.Manager.GetHtmlPath());
                 Assert.Contains("could not be reached", form.StatusLabel.Text);
                 Assert.Equal(MainForm.Manager.GetHtmlPath(), form.ShownPage);
+
+                string told = null;
+                form.Inform = message => told = message;
+                form.SearchBox.Text = "zodiac";
+                form.Search();
+                Assert.Equal("There is no search index yet. Please sync first.", told);
                 return Task.CompletedTask;
             });
             Assert.Contains("Field Operations Manual", File.ReadAllText(Path.Combine(basePath, "system", "IAATOFOM.html")));
