@@ -54,7 +54,8 @@ namespace EvvoMex.Win
         internal Action<string> OpenDocument = path => Process.Start(path);
 
         /// <summary>
-        /// The start: settings loaded, the page shown, the publisher asked and the first sync.
+        /// The start: settings loaded, the page shown, the publisher asked, the update offered
+        /// and the first sync.
         /// </summary>
         internal Task Started { get; private set; }
 
@@ -103,6 +104,15 @@ namespace EvvoMex.Win
             {
                 StatusLabel.Text = PublisherUnreachable;
                 return;
+            }
+
+            if (Manager.CheckUpdateAppVersion() && Ask("A new version of the program is available. Update now?"))
+            {
+                if (await Manager.DownloadUpdater() && Manager.ExecuteUpdater(Close))
+                {
+                    return;
+                }
+                Inform("The update could not be installed. The program goes on with this version.");
             }
 
             StatusLabel.Text = "Ready.";

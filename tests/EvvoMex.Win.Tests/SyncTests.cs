@@ -74,13 +74,15 @@ namespace EvvoMex.Win.Tests
 
                 Window.Run(basePath, form =>
                 {
-                    Assert.Equal(new[] { "1 files could not be downloaded. Retry them?" }, questions);
+                    Assert.Equal(new[] { "1 files could not be downloaded. Retry them?" }, questions.Where(q => q.Contains("Retry")));
                     Assert.True(MainForm.Manager.Settings.Entry.Files.Single(f => f.Title == "Glossary").Downloaded);
                     Assert.True(File.Exists(Path.Combine(basePath, "FOM", "Reference", "Glossary.en.txt")));
                     return Task.CompletedTask;
                 }, question =>
                 {
                     questions.Add(question);
+                    if (!question.Contains("Retry"))
+                        return false;
                     File.Move(kept, served);
                     return true;
                 });

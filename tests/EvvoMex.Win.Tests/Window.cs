@@ -92,7 +92,8 @@ namespace EvvoMex.Win.Tests
                     }
                     finally
                     {
-                        form.Close();
+                        if (!form.IsDisposed)
+                            form.Close();
                     }
                 };
                 form.Show();
