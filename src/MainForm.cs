@@ -25,15 +25,15 @@ namespace EvvoMex.Win
         private readonly string basePath;
         private CancellationTokenSource cancellation;
 
-        private readonly ToolStrip toolStrip = new ToolStrip { Enabled = false };
-        internal readonly ToolStripButton SyncButton = new ToolStripButton("Sync");
-        internal readonly ToolStripButton CancelSyncButton = new ToolStripButton("Cancel") { Enabled = false };
-        internal readonly ToolStripButton ResetButton = new ToolStripButton("Reset");
-        internal readonly ToolStripButton HomeButton = new ToolStripButton("Home");
-        internal readonly ToolStripTextBox SearchBox = new ToolStripTextBox();
-        internal readonly ToolStripComboBox SearchOption = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        internal readonly ToolStripButton SearchButton = new ToolStripButton("Search");
-        internal readonly ToolStripComboBox LanguageBox = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        private readonly FlowLayoutPanel toolBar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Enabled = false };
+        internal readonly Button SyncButton = new Button { Text = "Sync", AutoSize = true };
+        internal readonly Button CancelSyncButton = new Button { Text = "Cancel", AutoSize = true, Enabled = false };
+        internal readonly Button ResetButton = new Button { Text = "Reset", AutoSize = true };
+        internal readonly Button HomeButton = new Button { Text = "Home", AutoSize = true };
+        internal readonly TextBox SearchBox = new TextBox { Width = 200 };
+        internal readonly ComboBox SearchOption = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 140 };
+        internal readonly Button SearchButton = new Button { Text = "Search", AutoSize = true };
+        internal readonly ComboBox LanguageBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 140 };
         internal readonly WebBrowser Browser = new WebBrowser { Dock = DockStyle.Fill };
         internal readonly ToolStripStatusLabel StatusLabel = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
         internal readonly ToolStripProgressBar ProgressBar = new ToolStripProgressBar();
@@ -71,12 +71,12 @@ namespace EvvoMex.Win
             // In the order of IndexManager.SearchOptions: BY_NAME, BY_CONTENT, BY_BOTH.
             SearchOption.Items.AddRange(new object[] { "Name", "Content", "Name and content" });
             SearchOption.SelectedIndex = 2;
-            toolStrip.Items.AddRange(new ToolStripItem[] { SyncButton, CancelSyncButton, ResetButton, new ToolStripSeparator(), HomeButton,
-                SearchBox, SearchOption, SearchButton, new ToolStripSeparator(), new ToolStripLabel("Language:"), LanguageBox });
+            toolBar.Controls.AddRange(new Control[] { SyncButton, CancelSyncButton, ResetButton, HomeButton, SearchBox, SearchOption, SearchButton,
+                new Label { Text = "Language:", AutoSize = true, Anchor = AnchorStyles.Left }, LanguageBox });
             var statusStrip = new StatusStrip();
             statusStrip.Items.AddRange(new ToolStripItem[] { StatusLabel, ProgressBar });
             Controls.Add(Browser);
-            Controls.Add(toolStrip);
+            Controls.Add(toolBar);
             Controls.Add(statusStrip);
 
             Load += async (s, e) => await (Started = StartAsync());
@@ -98,7 +98,7 @@ namespace EvvoMex.Win
             await Manager.Initialize();
             ShowPage(Manager.GetHtmlPath());
             FillLanguages();
-            toolStrip.Enabled = true;
+            toolBar.Enabled = true;
 
             if (!await Manager.AcquirePubID())
             {
