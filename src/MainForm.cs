@@ -173,7 +173,7 @@ namespace EvvoMex.Win
             }
         }
 
-        private async Task ResetAsync()
+        internal async Task ResetAsync()
         {
             if (!Ask("Delete the downloaded manual and download it again?"))
             {

@@ -62,6 +62,28 @@ namespace EvvoMex.Win.Tests
         }
 
         [Fact]
+        public void ResetDeletesTheManualAndDownloadsItAnew()
+        {
+            string basePath = Window.NewBaseFolder();
+            string glossary = Path.Combine(basePath, "FOM", "Reference", "Glossary.en.txt");
+            using (new Publisher())
+            {
+                Window.Run(basePath, async form =>
+                {
+                    // A copy of the published size would be kept by a sync that deleted nothing.
+                    string published = File.ReadAllText(glossary);
+                    File.WriteAllText(glossary, new string('x', published.Length));
+
+                    await form.ResetAsync();
+
+                    Assert.Equal(published, File.ReadAllText(glossary));
+                    Assert.Equal(2, MainForm.Manager.Settings.Revision);
+                    Assert.Contains("Glossary", Summary(Page(basePath)));
+                }, question => question.StartsWith("Delete"));
+            }
+        }
+
+        [Fact]
         public void FailedFileIsOfferedForRetryAndFetchedOnceServed()
         {
             string basePath = Window.NewBaseFolder();
