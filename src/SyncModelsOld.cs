@@ -182,12 +182,7 @@ namespace EvvoMex.Shared
             var mySettings = Helpers.GetSettings();
             if (mySettings != null)
             {
-                var list = mySettings.MyLanguagesOrden;
-                var idx = list.FirstOrDefault(l => l.MetaLanguageID == LanguageRef);
-                if (idx == null)
-                    return 50;
-
-                return list.IndexOf(idx);
+                return mySettings.GetLangIndex(LanguageRef);
             }
 
             return 50;
