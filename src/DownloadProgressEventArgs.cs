@@ -91,8 +91,9 @@ namespace EvvoMex.Shared
 		{
 			get
 			{
-				// Capped at 100. For example, 512 of 1024 gives 50.
-				return Math.Min(100, (int)(this.TotalBatchPercentage * 100));
+				// Kept between 0 and 100, so an unknown total gives 0. For example, 512 of 1024
+				// gives 50.
+				return Math.Max(0, Math.Min(100, (int)(this.TotalBatchPercentage * 100)));
 			}
 		}
 	}

@@ -58,12 +58,30 @@ namespace EvvoMex.Shared
 
             try
             {
-                using (IndexReader reader = DirectoryReader.Open(GetDirectory))
+                using (FSDirectory directory = GetDirectory)
+                using (IndexReader reader = DirectoryReader.Open(directory))
                 {
                     IndexSearcher searcher = new IndexSearcher(reader);
                     using (StandardAnalyzer analyzer = GetAnalyzer)
                     {
                         List<string> queries = new List<string>();
+
+                        // Curly quotes become straight ones so typed phrase quotes act as Lucene
+                        // phrase delimiters. Backslashes are removed so the text cannot escape
+                        // query syntax.
+                        text = text.Replace("“", "\"");
+                        text = text.Replace("”", "\"");
+                        text = text.Replace("\\", "");
+
+                        // An odd quote count leaves an unclosed phrase, which the parser rejects,
+                        // so the last quote is dropped before the text goes into each field's
+                        // part of the query.
+                        if (text.Where(o => o == '"').Count() % 2 != 0)
+                        {
+                            int lastIndexOf = text.LastIndexOf('"');
+
+                            text = text.Remove(lastIndexOf, 1);
+                        }
 
                         QueryParser parser = new QueryParser(AppLuceneVersion, "Name", analyzer);
                         // Options are compared by equality. BY_BOTH builds "Name:pump OR
@@ -79,22 +97,6 @@ namespace EvvoMex.Shared
                         }
 
                         string luceneQuery = string.Join(" OR ", queries);
-                        // Curly quotes become straight ones so typed phrase quotes act as Lucene
-                        // phrase delimiters. Backslashes are removed so the text cannot escape
-                        // query syntax.
-                        luceneQuery = luceneQuery.Replace("“", "\"");
-                        luceneQuery = luceneQuery.Replace("”", "\"");
-                        luceneQuery = luceneQuery.Replace("\\", "");
-
-                        // An odd quote count leaves an unclosed phrase, which the parser rejects,
-                        // so the last quote is dropped. With BY_BOTH the text appears twice, so
-                        // one stray quote in the text still gives an even total.
-                        if (luceneQuery.Where(o => o == '"').Count() % 2 != 0)
-                        {
-                            int lastIndexOf = luceneQuery.LastIndexOf('"');
-
-                            luceneQuery = luceneQuery.Remove(lastIndexOf, 1);
-                        }
 
                         Query query = parser.Parse(luceneQuery);
 

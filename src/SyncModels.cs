@@ -64,6 +64,7 @@ namespace EvvoMex.Shared
                     Files.Add(f);
                 }
                 //now get seealso documents
+                doc.SeeAlsoDocuments.Clear();
                 foreach (var id in doc.SeeAlso)
                 {
                     // Unknown SeeAlso ids are skipped.
