@@ -354,14 +354,15 @@ namespace EvvoMex.Shared
 		}
 
 		/// <summary>
-		/// Files directly in oldFolder go to newPath, which must already exist; missing subfolders
-		/// are created. The final cleanup uses an empty list, so any file still left behind is
-		/// deleted along with the emptied folders.
+		/// Files directly in oldFolder go to newPath; missing folders are created. The final
+		/// cleanup uses an empty list, so any file still left behind is deleted along with the
+		/// emptied folders.
 		/// </summary>
 		public static async Task FolderMove(DirectoryInfo oldFolder, string newPath)
 		{
 			try
 			{
+				EnsureDirectoryExists(new DirectoryInfo(newPath));
 				foreach (var file in await oldFolder.GetFilesAsync())
 				{
 					try

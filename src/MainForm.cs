@@ -95,7 +95,15 @@ namespace EvvoMex.Win
             Manager = new SyncManager(basePath);
             Manager.FileDownloadProgress += OnFileDownloadProgress;
             Manager.TrackException += (s, e) => Console.WriteLine(e.ExceptionObject);
-            await Manager.Initialize();
+            try
+            {
+                await Manager.Initialize();
+            }
+            catch (Exception e)
+            {
+                Inform(e.Message);
+                return;
+            }
             ShowPage(Manager.GetHtmlPath());
             FillLanguages();
             toolBar.Enabled = true;
@@ -167,6 +175,10 @@ namespace EvvoMex.Win
                 FillLanguages();
                 ShowPage(Manager.GetHtmlPath());
             }
+            catch (Exception e)
+            {
+                StatusLabel.Text = e.Message;
+            }
             finally
             {
                 SetSyncing(false);
@@ -184,7 +196,15 @@ namespace EvvoMex.Win
             {
                 Manager.ResetSettings();
             }
-            await Manager.SaveSettings();
+            try
+            {
+                await Manager.SaveSettings();
+            }
+            catch (Exception e)
+            {
+                Inform(e.Message);
+                return;
+            }
             await SyncAsync();
         }
 
@@ -229,7 +249,7 @@ namespace EvvoMex.Win
                 return;
             }
 
-            if (ids == null)
+            if (ids == null || Manager.Settings.Entry == null)
             {
                 Inform("There is no search index yet. Please sync first.");
                 return;
@@ -267,8 +287,16 @@ namespace EvvoMex.Win
 
             order.RemoveAll(l => l.MetaLanguageID == language.MetaLanguageID);
             order.Insert(0, language);
-            await Manager.SaveSettings();
-            Manager.GenerateHtml();
+            try
+            {
+                await Manager.SaveSettings();
+                await Manager.GenerateHtml();
+            }
+            catch (Exception e)
+            {
+                Inform(e.Message);
+                return;
+            }
             ShowPage(Manager.GetHtmlPath());
         }
 

@@ -74,7 +74,7 @@ namespace EvvoMex.Shared.V2
                 Settings = new Settings();
             }
 
-            GenerateHtml();
+            await GenerateHtml();
         }
 
         #region nuevo
@@ -101,6 +101,7 @@ namespace EvvoMex.Shared.V2
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -133,7 +134,7 @@ namespace EvvoMex.Shared.V2
             try
             {
                 var delta = await EntryDelta.CreateNew(Settings.Entry, newEntryModel);
-                delta.IndexDownloaded = await DownloadIndexFiles();
+                delta.IndexDownloaded = await DownloadIndexFiles(delta.DownloadList.Any() || delta.DeleteList.Any());
 
                 return delta;
             }
@@ -183,7 +184,7 @@ namespace EvvoMex.Shared.V2
 
                 if (!hasRename)
                 {
-                    return failedList;
+                    throw new IOException("A folder of the manual could not be renamed.");
                 }
 
                 foreach (var f in delta.DeleteList)
@@ -205,6 +206,7 @@ namespace EvvoMex.Shared.V2
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
@@ -215,7 +217,7 @@ namespace EvvoMex.Shared.V2
                 }
 
                 await SaveSettings();
-                GenerateHtml();
+                await GenerateHtml();
             }
             return failedList;
         }
@@ -266,7 +268,7 @@ namespace EvvoMex.Shared.V2
                                 totalRead += bytesRead;
 
                                 batchBytesDownloaded += bytesRead;
-                                OnFileDownloadProgress(documents.Count, filesDownloaded, batchSize, batchBytesDownloaded, doc.VisualFileName(), doc.FileSize.Value, totalRead, failedList.Count);
+                                OnFileDownloadProgress(documents.Count, filesDownloaded, batchSize, batchBytesDownloaded, doc.VisualFileName(), doc.FileSize.GetValueOrDefault(), totalRead, failedList.Count);
                             } while (bytesRead > 0);
                         }
 
@@ -280,7 +282,7 @@ namespace EvvoMex.Shared.V2
                         filesDownloaded++;
                         doc.Downloaded = true;
                         OnFileDownloadProgress(documents.Count, filesDownloaded, Interlocked.Read(ref batchSize), batchBytesDownloaded, doc.VisualFileName(),
-                            doc.FileSize.Value, totalRead, failedList.Count);
+                            doc.FileSize.GetValueOrDefault(), totalRead, failedList.Count);
                     }
                 }
                 catch (Exception e)
@@ -290,7 +292,7 @@ namespace EvvoMex.Shared.V2
                     batchBytesDownloaded -= totalRead;
                     batchSize -= doc.FileSize.GetValueOrDefault();
                     OnFileDownloadProgress(documents.Count, filesDownloaded, Interlocked.Read(ref batchSize), batchBytesDownloaded, doc.VisualFileName(),
-                           doc.FileSize.Value, totalRead, failedList.Count);
+                           doc.FileSize.GetValueOrDefault(), totalRead, failedList.Count);
                 }
             }
             return failedList;
@@ -380,11 +382,11 @@ namespace EvvoMex.Shared.V2
             return false;
         }
 
-        private async Task<bool> DownloadIndexFiles()
+        private async Task<bool> DownloadIndexFiles(bool documentsChanged)
         {
             string fileName = "FileData" + AppManager.id + "-Index.zip";
             var path = System.IO.Path.Combine(IndexManager.IndexPath, fileName);
-            if (System.IO.File.Exists(path) && System.IO.File.Exists(Path.Combine(IndexManager.IndexPath, "segments.gen")))
+            if (!documentsChanged && System.IO.File.Exists(path) && System.IO.File.Exists(Path.Combine(IndexManager.IndexPath, "segments.gen")))
             {
                 return true;
             }
@@ -418,7 +420,7 @@ namespace EvvoMex.Shared.V2
                 string exeName = Assembly.GetExecutingAssembly().ManifestModule.Name;
 
                 string executor = Path.Combine(TempPathToUpdateApp, "publishWin", "FOMUpdater.exe");
-                string arguments = $"{exeName} {TempPathToUpdateApp} {basePath.Replace(" ", "#")}";
+                string arguments = $"{exeName} \"{TempPathToUpdateApp}\" {basePath.Replace(" ", "#")}";
 
                 var UpdaterDownloaded = CheckForExecuteAppUpdater(executor, Path.Combine(TempPathToUpdateApp, exeName));
                 if (!UpdaterDownloaded)
@@ -461,6 +463,7 @@ namespace EvvoMex.Shared.V2
                 {
                     using (var response = await GetClientResponse(sourcefileName))
                     {
+                        response.EnsureSuccessStatusCode();
                         double totalLength = 0;
                         var headers = response.Content.Headers.FirstOrDefault(h => h.Key.Equals("Content-Length", StringComparison.CurrentCultureIgnoreCase));
                         if (headers.Value != null)
@@ -576,7 +579,7 @@ namespace EvvoMex.Shared.V2
 
         public bool IsFirstRun => Settings.Revision == 0 && Settings.Entry == null;
 
-        public async void GenerateHtml()
+        public async Task GenerateHtml()
         {
             FOMFolder rootfolder = await GenerateFolderHierarchy();
 

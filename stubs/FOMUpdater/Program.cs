@@ -1,6 +1,6 @@
 // Stand-in for FOMUpdater.exe, the publisher's separate updater program, which is not rebuilt
 // here. It prints the arguments it was started with, also into FOMUpdater.args.txt beside
-// itself, and exits.
+// itself, one a line, and exits.
 using System;
 using System.IO;
 
@@ -12,7 +12,7 @@ namespace FOMUpdater
         {
             string line = string.Join(" ", args);
             Console.WriteLine("FOMUpdater started with: " + line);
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FOMUpdater.args.txt"), line);
+            File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FOMUpdater.args.txt"), args);
         }
     }
 }

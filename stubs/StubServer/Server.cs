@@ -1,7 +1,7 @@
 // Stand-in for the publisher API and the CDN, which can't be reached here. It serves one folder
 // of publisher data on 127.0.0.1: publisher.json as api/publisher/{id}, and the folder's files
-// under FOM/. At its start it builds the search index zip from the publication and its document
-// files, and the update zip when publisher.json names a version.
+// under FOM/. It builds the search index zip from the publication and its document files each
+// time it is asked for, and at its start the update zip when publisher.json names a version.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,6 +26,7 @@ namespace StubServer
         private readonly string folder;
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, byte[]> built = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+        private string id;
 
         public Server(string folder, int port)
         {
@@ -45,8 +46,7 @@ namespace StubServer
         public void Start()
         {
             var publisher = JObject.Parse(File.ReadAllText(folder + "publisher.json"));
-            string id = (string)publisher["id"];
-            built[$"FileData{id}-Index.zip"] = BuildIndexZip(JObject.Parse(File.ReadAllText(folder + $"FileData{id}.json")));
+            id = (string)publisher["id"];
 
             var version = publisher["Versions"]?.FirstOrDefault(v => (int)v["OS"] == 1);
             if (version != null)
@@ -91,7 +91,8 @@ namespace StubServer
             else if (path.StartsWith("FOM/"))
             {
                 string name = path.Substring("FOM/".Length);
-                body = built.TryGetValue(name, out byte[] made) ? made : Read(name);
+                body = name == $"FileData{id}-Index.zip" ? BuildIndexZip(JObject.Parse(File.ReadAllText(folder + $"FileData{id}.json")))
+                    : built.TryGetValue(name, out byte[] made) ? made : Read(name);
             }
 
             using (var response = context.Response)

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -29,6 +30,22 @@ namespace EvvoMex.Win.Tests
             Assert.Contains("Field Operations Manual", File.ReadAllText(Path.Combine(basePath, "system", "IAATOFOM.html")));
             foreach (var dep in new[] { "jquery-3.6.0.min.js", "jquery-ui.min.js", "jquery-ui.min.css", "fonts/rubik.css", "header.png" })
                 Assert.True(File.Exists(Path.Combine(basePath, "system", "deps", dep)), dep);
+        }
+
+        [Fact]
+        public void PageThatCannotBeWrittenIsToldAtTheStart()
+        {
+            string basePath = Window.NewBaseFolder();
+            // A folder where the page goes makes writing it fail.
+            Directory.CreateDirectory(Path.Combine(basePath, "system", "IAATOFOM.html"));
+            Window.PointServersAt(Window.FreePort());
+            var told = new List<string>();
+            Window.Run(basePath, form => Task.CompletedTask, message =>
+            {
+                told.Add(message);
+                return false;
+            });
+            Assert.Contains(told, message => message.StartsWith("Cannot generate content."));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
+using EvvoMex.Shared;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -57,8 +58,58 @@ namespace EvvoMex.Win.Tests
                     Assert.Contains("Wildlife Distances", Summary(Page(basePath)));
                     Assert.DoesNotContain("Zodiac", Summary(Page(basePath)));
                     Assert.Equal("The manual is up to date.", form.StatusLabel.Text);
+                    Assert.Contains((Guid)file["DocumentFileID"], IndexManager.Search("revised", IndexManager.SearchOptions.BY_CONTENT));
                 });
             }
+        }
+
+        [Fact]
+        public void FolderThatCannotBeRenamedFailsTheSync()
+        {
+            string basePath = Window.NewBaseFolder();
+            using (var publisher = new Publisher())
+            {
+                Window.Run(basePath, async form =>
+                {
+                    publisher.Publication["Folders"].Single(f => (string)f["Title"] == "Small Boats")["Title"] = "Boats";
+                    publisher.Save();
+                    // A file where the renamed folder goes.
+                    File.WriteAllText(Path.Combine(basePath, "FOM", "Operations", "Boats"), "");
+
+                    await form.SyncAsync();
+
+                    Assert.Equal("A folder of the manual could not be renamed.", form.StatusLabel.Text);
+                });
+            }
+        }
+
+        [Fact]
+        public void FileWithoutASizeIsDownloadedWithTheRest()
+        {
+            string basePath = Window.NewBaseFolder();
+            using (var publisher = new Publisher())
+            {
+                ((JObject)publisher.Document("Glossary")["Files"][0]).Remove("FileSize");
+                publisher.Save();
+                Window.Run(basePath, form =>
+                {
+                    Assert.True(File.Exists(Path.Combine(basePath, "FOM", "Reference", "Glossary.en.txt")));
+                    Assert.All(MainForm.Manager.Settings.Entry.Files, f => Assert.True(f.Downloaded, f.Title));
+                    Assert.Equal("The manual is up to date.", form.StatusLabel.Text);
+                    return Task.CompletedTask;
+                });
+            }
+        }
+
+        [Fact]
+        public async Task FolderMovedToAMissingFolderKeepsItsFiles()
+        {
+            string from = Window.NewBaseFolder(), to = Path.Combine(Window.NewBaseFolder(), "Boats");
+            File.WriteAllText(Path.Combine(from, "Zodiac Landings.en.txt"), "Land here.");
+
+            await LocalStorage.OldFoldersMove(from, to);
+
+            Assert.Equal("Land here.", File.ReadAllText(Path.Combine(to, "Zodiac Landings.en.txt")));
         }
 
         [Fact]
@@ -66,7 +117,7 @@ namespace EvvoMex.Win.Tests
         {
             string basePath = Window.NewBaseFolder();
             string glossary = Path.Combine(basePath, "FOM", "Reference", "Glossary.en.txt");
-            using (new Publisher())
+            using (var publisher = new Publisher())
             {
                 Window.Run(basePath, async form =>
                 {
@@ -79,6 +130,15 @@ namespace EvvoMex.Win.Tests
                     Assert.Equal(published, File.ReadAllText(glossary));
                     Assert.Equal(2, MainForm.Manager.Settings.Revision);
                     Assert.Contains("Glossary", Summary(Page(basePath)));
+
+                    // A reset that cannot fetch the list leaves the index without a list.
+                    publisher.Dispose();
+                    await form.ResetAsync();
+                    string told = null;
+                    form.Inform = message => told = message;
+                    form.SearchBox.Text = "glossary";
+                    form.Search();
+                    Assert.Equal("There is no search index yet. Please sync first.", told);
                 }, question => question.StartsWith("Delete"));
             }
         }

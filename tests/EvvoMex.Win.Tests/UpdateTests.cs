@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -35,8 +36,27 @@ namespace EvvoMex.Win.Tests
                 Assert.True(File.Exists(Path.Combine(UpdateFolder, "EvvoMex.Win.exe")));
                 for (int i = 0; i < 100 && !File.Exists(startedWith); i++)
                     Thread.Sleep(100);
-                Assert.Equal($"EvvoMex.Win.exe {UpdateFolder} {basePath}", File.ReadAllText(startedWith));
+                Assert.Equal(new[] { "EvvoMex.Win.exe", UpdateFolder, basePath }, File.ReadAllLines(startedWith));
             }
+        }
+
+        [Fact]
+        public void UpdateFolderWithASpaceReachesTheUpdaterAsOneArgument()
+        {
+            string folder = Path.Combine(Window.NewBaseFolder(), "user name", "FolderPublish");
+            string startedWith = Path.Combine(folder, "publishWin", "FOMUpdater.args.txt");
+            using (new Publisher())
+            {
+                Window.Run(Window.NewBaseFolder(), async form =>
+                {
+                    typeof(EvvoMex.Shared.V2.SyncManager).GetField("TempPathToUpdateApp", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(MainForm.Manager, folder);
+                    Assert.True(await MainForm.Manager.DownloadUpdater());
+                    Assert.True(MainForm.Manager.ExecuteUpdater(() => { }));
+                });
+            }
+            for (int i = 0; i < 100 && !File.Exists(startedWith); i++)
+                Thread.Sleep(100);
+            Assert.Equal(folder, File.ReadAllLines(startedWith)[1]);
         }
 
         [Fact]

@@ -69,15 +69,16 @@ namespace EvvoMex.Win.Tests
 
         /// <summary>
         /// Starts the window as Program.Main does and runs the steps once its start is done;
-        /// answer stands for the user's yes or no.
+        /// answer stands for the user's yes or no, and is also handed what the window tells.
         /// </summary>
         public static void Run(string basePath, Func<MainForm, Task> steps, Func<string, bool> answer = null, params string[] args)
         {
             EvvoMex.Shared.Helpers.args = args;
+            answer = answer ?? (question => false);
             var done = new TaskCompletionSource<bool>();
             loop.BeginInvoke(new Action(() =>
             {
-                var form = new MainForm(basePath) { Ask = answer ?? (question => false) };
+                var form = new MainForm(basePath) { Ask = answer, Inform = message => answer(message) };
                 form.Shown += async (s, e) =>
                 {
                     try
