@@ -744,7 +744,6 @@ namespace EvvoMex.Shared.V2
             string resourceName = "EvvoMex.Win.Resources.deps.zip";
 
             using (Stream stream = assembly.GetManifestResourceStream(resourceName))
-            using (StreamReader reader = new StreamReader(stream))
             {
                 // Buffer size
                 byte[] buffer = new byte[16384];
@@ -780,17 +779,17 @@ namespace EvvoMex.Shared.V2
                 {
                     foreach (var entry in archive.Entries)
                     {
-                        var settingsPath = System.IO.Path.Combine(LocalStorage.CombinePath(LocalStorage.BasePath, "system", "deps"), entry.FullName);
-                        var directoryPathFom = System.IO.Path.GetDirectoryName(settingsPath);
+                        var depFilePath = System.IO.Path.Combine(LocalStorage.CombinePath(LocalStorage.BasePath, settingsFolder, "deps"), entry.FullName);
+                        var depDirectoryPath = System.IO.Path.GetDirectoryName(depFilePath);
 
-                        if (!System.IO.Directory.Exists(directoryPathFom))
+                        if (!System.IO.Directory.Exists(depDirectoryPath))
                         {
-                            System.IO.Directory.CreateDirectory(directoryPathFom);
+                            System.IO.Directory.CreateDirectory(depDirectoryPath);
                         }
 
                         if (entry.Name != "")
                         {
-                            System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, settingsPath, true);
+                            entry.ExtractToFile(depFilePath, true);
                         }
                     }
                 }
