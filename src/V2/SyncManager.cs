@@ -439,8 +439,8 @@ namespace EvvoMex.Shared.V2
 
         private bool CheckForExecuteAppUpdater(string UpdaterPath, string appTempPath)
         {
-            var voData = File.Exists(UpdaterPath);
-            if (!voData)
+            var updaterDownload = File.Exists(UpdaterPath);
+            if (!updaterDownload)
             {
                 return false;
             }
@@ -616,14 +616,14 @@ namespace EvvoMex.Shared.V2
 
                 // td flags
                 string langClass = "<td class=\"tdLang\"><a class=\"lang\" href=\"" + GetDocPathLink(d) + "\">" + d.LanguageShort + "</a></td>";
-                string oppName = d.FolderPath;
-                string oppFOM = "FOM" + Path.DirectorySeparatorChar;
-                if (oppName.StartsWith(oppFOM))
+                string shownFolderPath = d.FolderPath;
+                string documentsFolderPrefix = documentsFolderName + Path.DirectorySeparatorChar;
+                if (shownFolderPath.StartsWith(documentsFolderPrefix))
                 {
-                    oppName = oppName.Remove(0, oppFOM.Count());
+                    shownFolderPath = shownFolderPath.Remove(0, documentsFolderPrefix.Length);
                 }
 
-                string tittleClass = "<td><a href=\"" + GetDocPathLink(d) + "\">" + d.MyTitleOrDefault + "</a><br><p class=\"fileSubtitle\">" + oppName + "</p></td>";
+                string tittleClass = "<td><a href=\"" + GetDocPathLink(d) + "\">" + d.MyTitleOrDefault + "</a><br><p class=\"fileSubtitle\">" + shownFolderPath + "</p></td>";
                 string dateClass = $"<td class=\"datecol\">{ d.LastModifiedUtc:d}</td>";
                 string finalString = "<tr>" + langClass + tittleClass + dateClass + "</tr>";
                 sb.AppendLine("<li class=\"" + altClass + "\"><table class=\"rowtable\">" + finalString + "</table></li>");
