@@ -26,9 +26,9 @@ namespace EvvoMex.Shared
 			if (FileExists(path))
 			{
 				string dataString;
-				using (Stream fileStreamDrop = await GetFileStreamAsync(path, FileStreamMode.Open))
+				using (Stream fileStream = await GetFileStreamAsync(path, FileStreamMode.Open))
 				{
-					dataString = Helpers.ReadStreamToString(fileStreamDrop);
+					dataString = Helpers.ReadStreamToString(fileStream);
 				}
 
 				ret = JsonConvert.DeserializeObject<T>(dataString);
