@@ -69,7 +69,7 @@ namespace EvvoMex.Shared
 			{
 				if (ZipFile)
 				{
-					string statusZip = $"";
+					string statusZip = "";
 					if (!this.ProgressIndeterminate)
 					{
 						statusZip = $"{ this.TotalBatchPercentage:0.#%}";
@@ -77,7 +77,7 @@ namespace EvvoMex.Shared
 
 					return $"Downloading: {  this.CurrentFileName } { statusZip }";
 				}
-				string failedStr = $"";
+				string failedStr = "";
 				if (this.FailedCount > 0)
 					failedStr = $" { this.FailedCount } failed.";
 
